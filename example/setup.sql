@@ -1,0 +1,5 @@
+DROP TABLE IF EXISTS Fruit;
+CREATE TABLE Fruit (Name NVARCHAR(20), Price INT);
+INSERT INTO Fruit VALUES ('Apple', 50);
+INSERT INTO Fruit VALUES ('Banana', 30);
+INSERT INTO Fruit VALUES ('Cherry', 120);

@@ -41,10 +41,13 @@ def result(description, rows):
     for row in rows:
         out += b'\xd1'
         for k, v in zip(kinds, row):
-            if k == 's':
-                out += b'\xff\xff' if v is None else struct.pack('<H', len(str(v).encode('utf-16-le'))) + str(v).encode('utf-16-le')
+            if v is None:
+                out += b'\xff\xff' if k == 's' else b'\x00'
+            elif k == 's':
+                encoded = str(v).encode('utf-16-le')
+                out += struct.pack('<H', len(encoded)) + encoded
             else:
-                out += b'\x00' if v is None else bytes([struct.calcsize(k)]) + struct.pack('<' + k, v)
+                out += bytes([struct.calcsize(k)]) + struct.pack('<' + k, v)
     return out
 
 
@@ -90,12 +93,14 @@ class Client(socketserver.BaseRequestHandler):
                     self.send(PRELOGIN)
                 elif kind == 16:
                     self.login(data)
-                elif kind == 14:
-                    self.transaction(data[struct.unpack_from('<I', data)[0]:])
-                elif kind == 1:
-                    self.run(data[struct.unpack_from('<I', data)[0]:].decode('utf-16-le'), {})
-                elif kind == 3:
-                    self.rpc(data[struct.unpack_from('<I', data)[0]:])
+                else:
+                    body = data[struct.unpack_from('<I', data)[0]:]  # past ALL_HEADERS
+                    if kind == 14:
+                        self.transaction(body)
+                    elif kind == 1:
+                        self.run(body.decode('utf-16-le'), {})
+                    elif kind == 3:
+                        self.rpc(body)
         except (EOFError, ConnectionError):
             pass
 

@@ -36,12 +36,12 @@ namespace Z.Core.Tests
         }
 
         [Fact]
-        public void ExecuteNonQueryWritesAndSwallowsFailure()
+        public void ExecuteNonQueryWritesAndThrowsOnFailure()
         {
             DbClass.ExecuteNonQuery("INSERT INTO People (Id, Name) VALUES (@Id, @Name)", CommandType.Text, new[] { new SqlParameter("@Id", 7), new SqlParameter("@Name", "Dee") });
             Assert.Equal("Dee", DbClass.ExecuteScalar("SELECT Name FROM People WHERE Id = 7", CommandType.Text, null));
 
-            DbClass.ExecuteNonQuery("INSERT INTO Missing VALUES (1)", CommandType.Text, null);
+            Assert.Throws<SqlException>(() => DbClass.ExecuteNonQuery("INSERT INTO Missing VALUES (1)", CommandType.Text, null));
             Assert.Equal(ConnectionState.Closed, DbClass.con.State);
         }
 

@@ -129,6 +129,7 @@ namespace Z.Core.Db
             catch (Exception)
             {
                 Close(con);
+                throw;
             }
         }
 
@@ -212,7 +213,10 @@ namespace Z.Core.Db
             FileInfo file = new FileInfo(SqlScriptFilePath);
             // The whole file is sent as one batch, so GO separators are not understood by the
             // server.
-            ExecuteNonQuery(file.OpenText().ReadToEnd(), CommandType.Text, null);
+            using (var reader = file.OpenText())
+            {
+                ExecuteNonQuery(reader.ReadToEnd(), CommandType.Text, null);
+            }
         }
 
         public static List<DataBaseFields> GetDatabases()

@@ -94,14 +94,14 @@ namespace Z.Core.Db
             return cmd.ExecuteReader(CommandBehavior.CloseConnection).ToList<T>();
         }
 
-        public static List<T> ExecuteQuery<T>(SqlConnection TransCon, SqlTransaction tansaction, string cmdText, CommandType commandType, SqlParameter[] Params = null) where T : new()
+        public static List<T> ExecuteQuery<T>(SqlConnection TransCon, SqlTransaction transaction, string cmdText, CommandType commandType, SqlParameter[] Params = null) where T : new()
         {
             // The connection must already be open and the transaction must have been started on
             // it.
             var cmd = new SqlCommand(cmdText, TransCon)
             {
                 CommandType = commandType,
-                Transaction = tansaction
+                Transaction = transaction
             };
             if (Params != null && Params.Length > 0)
             {
@@ -133,12 +133,12 @@ namespace Z.Core.Db
             }
         }
 
-        public static void ExecuteNonQuery(SqlConnection TransCon, SqlTransaction tansaction, string cmdText, CommandType commandType, SqlParameter[] Params)
+        public static void ExecuteNonQuery(SqlConnection TransCon, SqlTransaction transaction, string cmdText, CommandType commandType, SqlParameter[] Params)
         {
             var cmd = new SqlCommand(cmdText, TransCon)
             {
                 CommandType = commandType,
-                Transaction = tansaction
+                Transaction = transaction
             };
             if (Params != null && Params.Length > 0)
             {
@@ -162,12 +162,12 @@ namespace Z.Core.Db
             return cmd.ExecuteReader(CommandBehavior.CloseConnection).ToObject<T>();
         }
 
-        public static T ExecuteNonQuery<T>(SqlConnection TransCon, SqlTransaction tansaction, string cmdText, CommandType commandType, SqlParameter[] Params) where T : new()
+        public static T ExecuteNonQuery<T>(SqlConnection TransCon, SqlTransaction transaction, string cmdText, CommandType commandType, SqlParameter[] Params) where T : new()
         {
             var cmd = new SqlCommand(cmdText, TransCon)
             {
                 CommandType = commandType,
-                Transaction = tansaction
+                Transaction = transaction
             };
             if (Params != null && Params.Length > 0)
             {
@@ -176,12 +176,12 @@ namespace Z.Core.Db
             return cmd.ExecuteReader().ToObject<T>();
         }
 
-        public static object ExecuteScalar(SqlConnection TransCon, SqlTransaction tansaction, string cmdText, CommandType commandType, SqlParameter[] Params)
+        public static object ExecuteScalar(SqlConnection TransCon, SqlTransaction transaction, string cmdText, CommandType commandType, SqlParameter[] Params)
         {
             var cmd = new SqlCommand(cmdText, TransCon)
             {
                 CommandType = commandType,
-                Transaction = tansaction
+                Transaction = transaction
             };
             if (Params != null && Params.Length > 0)
             {
